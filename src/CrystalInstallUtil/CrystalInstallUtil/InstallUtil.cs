@@ -27,6 +27,7 @@ namespace CrystalInstallUtil
         /// <param name="projectName">Name of the project.</param>
         public static void InstallService(string workingFolder, string exeFileName, string projectName)
         {
+            AppLog.WorkingFolder = workingFolder;
             AppLog.WriteInfo("InstallService");
             string exePath = Path.Combine(workingFolder, exeFileName);
 

@@ -23,8 +23,8 @@ namespace System.Configuration.Install
         {
             foreach (string eachArgument in commandLine)
             {
-                int equals = eachArgument.IndexOf('=');
-                _parameters[equals < 0 ? eachArgument : eachArgument.Substring(0, equals)] = equals < 0 ? "true" : eachArgument.Substring(equals + 1);
+                string[] nameAndValue = eachArgument.Split(new[] { '=' }, 2);
+                _parameters[nameAndValue[0]] = nameAndValue[1];
             }
         }
 

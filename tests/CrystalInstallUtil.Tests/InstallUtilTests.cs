@@ -74,6 +74,14 @@ namespace CrystalInstallUtil.Tests
 
             Assert.Equal(0, Run("Stop", _workingFolder, "SampleService.exe", Project));
             AssertRemoved(processId);
+
+            //A lingering process of the exe is ended when the working folder is given in another form (here relative).
+            File.Copy("/bin/sleep", Path.Combine(_workingFolder, "Lingering"));
+            using (Process lingering = Process.Start(Path.Combine(_workingFolder, "Lingering"), "60"))
+            {
+                Assert.Equal(0, Run("Stop", "app", "Lingering", Project));
+                Assert.True(lingering.WaitForExit(5000));
+            }
         }
 
         [Fact]
@@ -99,10 +107,10 @@ namespace CrystalInstallUtil.Tests
             AssertRemoved(processId);
         }
 
-        private static int Run(params string[] args)
+        private int Run(params string[] args)
         {
             string arguments = string.Join(" ", args.Select(each => "\"" + each + "\""));
-            using (Process process = Process.Start(new ProcessStartInfo(Path.Combine(BuildFolder, "CrystalInstallUtil.exe"), arguments) { UseShellExecute = false }))
+            using (Process process = Process.Start(new ProcessStartInfo(Path.Combine(BuildFolder, "CrystalInstallUtil.exe"), arguments) { UseShellExecute = false, WorkingDirectory = _rootFolder }))
             {
                 process.WaitForExit();
                 return process.ExitCode;

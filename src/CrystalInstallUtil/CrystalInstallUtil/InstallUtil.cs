@@ -90,7 +90,7 @@ namespace CrystalInstallUtil
             if (fileInfo1.Exists != fileInfo2.Exists)
                 return false;
 
-            return fileInfo1.Equals(fileInfo2);
+            return string.Equals(fileInfo1.FullName, fileInfo2.FullName, StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>

@@ -3,10 +3,7 @@ using System.IO;
 using System.Collections;
 using System.Configuration.Install;
 using System.Diagnostics;
-using System.Collections.Generic;
 using System.ServiceProcess;
-using System.Security.Principal;
-using System.Diagnostics.SymbolStore;
 using System.ComponentModel;
 
 namespace CrystalInstallUtil

@@ -1,6 +1,4 @@
 using System;
-using System.Configuration.Install;
-using System.ServiceProcess;
 
 namespace CrystalInstallUtil
 {
